@@ -98,9 +98,6 @@ namespace SolveVia.RemoteMonoDebugger
             if (dte == null)
                 throw new Exception($"Unable to get `{nameof(DTE)}` service.");
             _dte = dte;
-            _debuggerEvents = _dte.Events.DebuggerEvents;
-            _debuggerEvents.OnEnterRunMode += OnEnter;
-            _debuggerEvents.OnEnterDesignMode += OnExit;
 
             IProjectProperties projectProperties = _configuredProject.Services.ProjectPropertiesProvider.GetCommonProperties();
 
@@ -137,7 +134,7 @@ namespace SolveVia.RemoteMonoDebugger
             }
             _identityFileArgs = string.Empty;
             if (!string.IsNullOrWhiteSpace(_launchProfile.IdentityFilePath))
-                _identityFileArgs = $"-i {_launchProfile.IdentityFilePath}" + " ";
+                _identityFileArgs = $"-i \"{_launchProfile.IdentityFilePath}\"" + " ";
             using (Process scpProcess = new Process())
             {
                 scpProcess.StartInfo.FileName = scpPath;
@@ -183,14 +180,15 @@ namespace SolveVia.RemoteMonoDebugger
             _program.EnableRaisingEvents = true;
             _program.Exited += (sender, e) =>
             {
-                if (_program != null)
+                var program = (Process)sender;
+                if (program != null)
                 {
-                    OutputPane.WriteLineAsync($"Program has exited.  Exit code: {_program.ExitCode}.");
+                    OutputPane.WriteLineAsync($"Program has exited.  Exit code: {program.ExitCode}.");
                     try
                     {
-                        _program.Close();
-                        _program.Dispose();
-                        _program = null;
+                        System.Threading.Interlocked.CompareExchange(ref _program, null, program);
+                        program.Close();
+                        program.Dispose();
                     }
                     catch
                     {
@@ -218,6 +216,9 @@ $@"
                 _program.Start();
 
                 _enteredRunMode = false;
+                _debuggerEvents = _dte.Events.DebuggerEvents;
+                _debuggerEvents.OnEnterRunMode += OnEnter;
+                _debuggerEvents.OnEnterDesignMode += OnExit;
                 _commandEvents = _dte.Events.get_CommandEvents();  // Guid and Id are empty to get all commands
                 _commandEvents.AfterExecute += AfterExecuteCommand;
 
@@ -228,7 +229,19 @@ $@"
             {
                 await OutputPane.WriteLineAsync(ex.Message ?? "");
                 ExitProgram();
+                if (_debuggerEvents != null)
+                {
+                    _debuggerEvents.OnEnterRunMode -= OnEnter;
+                    _debuggerEvents.OnEnterDesignMode -= OnExit;
+                }
+                if (_commandEvents != null)
+                    _commandEvents.AfterExecute -= AfterExecuteCommand;
                 throw;
+            }
+            finally
+            {
+                if (_launchJsonPath != null)
+                    File.Delete(_launchJsonPath);
             }
         }
 
@@ -279,6 +292,8 @@ $@"
                 {
                     var _ = OutputPane.WriteLineAsync("Debugger did not enter run mode.  Exiting.");
                     ExitProgram();
+                    _debuggerEvents.OnEnterRunMode -= OnEnter;
+                    _debuggerEvents.OnEnterDesignMode -= OnExit;
                 }
                 else
                 {
