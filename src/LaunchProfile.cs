@@ -12,17 +12,17 @@ namespace SolveVia.RemoteMonoDebugger
         public static async Task<LaunchProfile> ParseAsync(ILaunchProfile profile, IProjectProperties projectProperties)
         {
             string remoteUserString = Environment.GetEnvironmentVariable(Constants.UsernameEnvironmentVariable);
-            if (profile.OtherSettings.TryGetValue(Constants.RemoteUser, out object RemoteUserObject))
+            if (profile.OtherSettings.TryGetValue(Constants.RemoteUser, out object remoteUserObject))
             {
-                string s = RemoteUserObject.ToString();
+                string s = remoteUserObject.ToString();
                 if (!string.IsNullOrWhiteSpace(s))
                     remoteUserString = s.Trim();
             }
 
             string identityFilePathString = string.Empty;
-            if (profile.OtherSettings.TryGetValue(Constants.IdentityFile, out object IdentityFileObject))
+            if (profile.OtherSettings.TryGetValue(Constants.IdentityFile, out object identityFileObject))
             {
-                string s = IdentityFileObject.ToString();
+                string s = identityFileObject.ToString();
                 if (!string.IsNullOrWhiteSpace(s))
                     identityFilePathString = s;
             }
