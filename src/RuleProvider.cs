@@ -37,14 +37,14 @@ namespace SolveVia.RemoteMonoDebugger
                 Description = "The IP address or hostname of the remote target machine where the program to be debugged will be deployed an executed.",
                 Default = string.Empty
             });
-            string remoteMonoDebuggerPropertyValue = Environment.GetEnvironmentVariable("USERNAME");
-            if (string.IsNullOrWhiteSpace(remoteMonoDebuggerPropertyValue)) remoteMonoDebuggerPropertyValue = string.Empty;
+            string defaultRemoteUser = Environment.GetEnvironmentVariable(Constants.UsernameEnvironmentVariable);
+            if (string.IsNullOrWhiteSpace(defaultRemoteUser)) defaultRemoteUser = string.Empty;
             remoteMonoDebuggerRule.Properties.Add(new StringProperty
             {
                 Name = Constants.RemoteUser,
                 DisplayName = "Remote User",
                 Description = "The remote user id for SSH authentication.  If blank it will default to the current user (i.e. %USERNAME%).",
-                Default = remoteMonoDebuggerPropertyValue
+                Default = defaultRemoteUser
             });
             remoteMonoDebuggerRule.Properties.Add(new StringProperty
             {
