@@ -114,12 +114,10 @@ namespace SolveVia.RemoteMonoDebugger
                 await OutputPane.WriteLineAsync(ex.Message);
                 throw;
             }
-            string projectName = await projectProperties.GetEvaluatedPropertyValueAsync("ProjectName");
             _projectDirectory = Path.GetDirectoryName(_configuredProject.UnconfiguredProject.FullPath);
-            string targetPathPropertyValue = await projectProperties.GetEvaluatedPropertyValueAsync("OutputPath");
-            string outputDirectory = targetPathPropertyValue.Replace("\\", "/");
-            targetPathPropertyValue = await projectProperties.GetEvaluatedPropertyValueAsync("TargetName");
-            _targetName = targetPathPropertyValue;
+            string outputPath = await projectProperties.GetEvaluatedPropertyValueAsync("OutputPath");
+            string outputDirectory = outputPath.Replace("\\", "/");
+            _targetName = await projectProperties.GetEvaluatedPropertyValueAsync("TargetName");
 
             _remoteDirectory = _launchProfile.RemoteDirectory;
             _remoteUserArgsWithAt = string.IsNullOrWhiteSpace(_launchProfile.RemoteUser) ? "" : _launchProfile.RemoteUser + "@";
@@ -134,7 +132,7 @@ namespace SolveVia.RemoteMonoDebugger
             }
             _identityFileArgs = string.Empty;
             if (!string.IsNullOrWhiteSpace(_launchProfile.IdentityFilePath))
-                _identityFileArgs = $"-i \"{_launchProfile.IdentityFilePath}\"" + " ";
+                _identityFileArgs = $"-i \"{_launchProfile.IdentityFilePath}\" ";
             using (Process scpProcess = new Process())
             {
                 scpProcess.StartInfo.FileName = scpPath;
@@ -198,8 +196,7 @@ namespace SolveVia.RemoteMonoDebugger
             };
             try
             {
-                string ExtensionInstallationDirectory = GetExtensionInstallationDirectory();
-                string adapterPath = Path.Combine(ExtensionInstallationDirectory, ExtensionInstallationDirectory, "mono-debug.exe");
+                string adapterPath = Path.Combine(GetExtensionInstallationDirectory(), "mono-debug.exe");
                 _launchJsonPath = Path.GetTempFileName();
                 File.WriteAllText(_launchJsonPath,
 $@"
