@@ -307,6 +307,6 @@ $@"
             return Array.Empty<IDebugLaunchSettings>();
         }
 
-        public bool SupportsProfile(ILaunchProfile profile) => profile.CommandName == "RemoteMonoDebugger";
+        public bool SupportsProfile(ILaunchProfile profile) => profile.CommandName == Constants.DebuggerName;
     }
 }
