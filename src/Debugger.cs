@@ -48,7 +48,6 @@ namespace SolveVia.RemoteMonoDebugger
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             _pane.OutputString(message + "\n");
-            return;
         }
 
         public static async Task ActivateAsync()
