@@ -33,7 +33,7 @@ namespace SolveVia.RemoteMonoDebugger
             if (string.IsNullOrWhiteSpace(remoteMachineString))
                 throw new Exception($"`{Constants.RemoteMachine}` must not be blank.");
 
-            // Note that the forward slash is an intentional.  This needs to be compablke with
+            // Note that the forward slash is intentional.  This needs to be compatible with
             // Unix paths on the remote machine.
             string remoteDirectoryString = ""; // $HOME
             profile.OtherSettings.TryGetValue(Constants.RemoteDirectory, out object remoteDirectoryObject);
