@@ -178,8 +178,7 @@ namespace SolveVia.RemoteMonoDebugger
             _program.EnableRaisingEvents = true;
             _program.Exited += (sender, e) =>
             {
-                var program = (Process)sender;
-                if (program != null)
+                if (sender is Process program)
                 {
                     OutputPane.WriteLineAsync($"Program has exited.  Exit code: {program.ExitCode}.");
                     try
